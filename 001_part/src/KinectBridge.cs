@@ -218,9 +218,10 @@ namespace KinectBridgeV1
     private static void UpdateFpsCounters()
     {
       var now = DateTime.UtcNow;
-      if ((now - fpsWindowStarted).TotalSeconds >= 1) {
-        currentColorFps = colorFrameCount;
-        currentDepthFps = depthFrameCount;
+      var seconds = (now - fpsWindowStarted).TotalSeconds;
+      if (seconds >= 1) {
+        currentColorFps = (int)Math.Round(colorFrameCount / seconds);
+        currentDepthFps = (int)Math.Round(depthFrameCount / seconds);
         colorFrameCount = 0;
         depthFrameCount = 0;
         fpsWindowStarted = now;

@@ -202,13 +202,14 @@ namespace KinectBridgeV1
         private static void UpdateFpsCounters()
         {
             var now = DateTime.UtcNow;
-            if ((now - fpsWindowStarted).TotalSeconds < 1.0)
+            var seconds = (now - fpsWindowStarted).TotalSeconds;
+            if (seconds < 1.0)
             {
                 return;
             }
 
-            currentColorFps = colorFrameCount;
-            currentDepthFps = depthFrameCount;
+            currentColorFps = (int)Math.Round(colorFrameCount / seconds);
+            currentDepthFps = (int)Math.Round(depthFrameCount / seconds);
             colorFrameCount = 0;
             depthFrameCount = 0;
             fpsWindowStarted = now;
