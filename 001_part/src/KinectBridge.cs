@@ -122,7 +122,10 @@ namespace KinectBridgeV1
 
     private static async Task HandleContextAsync(HttpListenerContext context)
     {
-      if (!context.Request.IsWebSocketRequest) {
+      // Browsers name the page's origin: only pages served from this machine may have the stream.
+      var origin = context.Request.Headers["Origin"];
+      bool localOrigin = origin is null || (Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback);
+      if (!context.Request.IsWebSocketRequest || !localOrigin) {
         context.Response.StatusCode = 400;
         context.Response.Close();
         return;

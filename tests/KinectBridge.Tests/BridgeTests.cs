@@ -80,11 +80,20 @@ namespace KinectBridge.Tests
     }
 
     [Fact]
-    public async Task BridgeAnswersAPlainRequestWith400()
+    public async Task BridgeAnswersAPlainRequestOrAnotherSitesPageWith400()
     {
       await StartBridgeAsync(WriteRecording(""));
       using var client = new HttpClient { Timeout = Wait };
       Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("http://127.0.0.1:18465/")).StatusCode);
+
+      // A page from another site is refused; one served from this machine is not.
+      foreach (var (origin, accepted) in new[] { ("http://example.com", false), ("http://localhost:8080", true) }) {
+        using var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("Origin", origin);
+        socket.Options.CollectHttpResponseDetails = true;
+        try { await socket.ConnectAsync(new Uri("ws://127.0.0.1:18465"), CancellationToken.None).WaitAsync(Wait); } catch (WebSocketException) { }
+        Assert.Equal(accepted ? HttpStatusCode.SwitchingProtocols : HttpStatusCode.BadRequest, socket.HttpStatusCode);
+      }
     }
 
     [Fact]
