@@ -183,8 +183,7 @@ namespace KinectBridge.Tests
     private Process Start(string name, string recording)
     {
       var bin = new DirectoryInfo(AppContext.BaseDirectory); // tests/KinectBridge.Tests/bin/<configuration>/net10.0
-      var source = name == "KinectBridge" ? "001_part/src" : "002_KinectBridgeStdout/src/windows-bridge/KinectBridgeStdout";
-      var dll = Path.Combine(bin.FullName, "../../../../..", source, "bin", bin.Parent.Name, bin.Name, name + ".dll");
+      var dll = Path.Combine(bin.FullName, "../../../../../src", name, "bin", bin.Parent.Name, bin.Name, name + ".dll");
       var info = new ProcessStartInfo("dotnet", new[] { dll }) { RedirectStandardOutput = true, RedirectStandardError = true };
       info.Environment.Remove("KINECT_RECORDING");
       if (recording is not null) info.Environment["KINECT_RECORDING"] = recording;
