@@ -74,16 +74,13 @@ namespace KinectBridgeV1
       sensor.DepthStream.Enable(DepthImageFormat.Resolution320x240Fps30);
       sensor.SkeletonStream.Enable();
 
-      var tryEnable = new System.Action(() => {
-        try {
-          sensor.DepthStream.Range = DepthRange.Near;
-          sensor.SkeletonStream.EnableTrackingInNearRange = true;
-          sensor.SkeletonStream.TrackingMode = SkeletonTrackingMode.Seated;
-        } catch {
-          Console.WriteLine("Near/Seated tracking not available, using default skeleton mode.");
-        }
-      });
-      tryEnable();
+      try {
+        sensor.DepthStream.Range = DepthRange.Near;
+        sensor.SkeletonStream.EnableTrackingInNearRange = true;
+        sensor.SkeletonStream.TrackingMode = SkeletonTrackingMode.Seated;
+      } catch {
+        Console.WriteLine("Near/Seated tracking not available, using default skeleton mode.");
+      }
 
       sensor.ColorFrameReady += OnColorFrameReady;
       sensor.DepthFrameReady += OnDepthFrameReady;
@@ -248,14 +245,14 @@ namespace KinectBridgeV1
       bool freshDepth = latestDepthPixels is not null && latestDepthPixels.Length > 0;
 
       if (freshColor) {
-        lastColorBase64 = EncodeColorFrame(latestColorPixels!);
+        lastColorBase64 = EncodeColorFrame(latestColorPixels);
         payload["colorFrame"] = lastColorBase64;
       } else if (!string.IsNullOrEmpty(lastColorBase64)) {
         payload["colorFrame"] = lastColorBase64;
       }
 
       if (freshDepth) {
-        lastDepthBase64 = EncodeDepthFrame(latestDepthPixels!);
+        lastDepthBase64 = EncodeDepthFrame(latestDepthPixels);
         payload["depthFrame"] = lastDepthBase64;
       } else if (!string.IsNullOrEmpty(lastDepthBase64)) {
         payload["depthFrame"] = lastDepthBase64;
